@@ -352,7 +352,8 @@ namespace Publib
                         header += "Content-Type: application/octet-stream\r\n\r\n";
                         var headerbytes = en.GetBytes(header);
                         post.Write(headerbytes, 0, headerbytes.Length);
-
+                        headerbytes = en.GetBytes("\r\n");
+                        post.Write(headerbytes, 0, headerbytes.Length);
                     }
 				}
 				//如果是Form元素数据

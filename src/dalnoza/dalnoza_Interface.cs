@@ -9,6 +9,11 @@ namespace dalnoza
 {
     public class dalnoza_Interface
     {
+        /// <summary>
+        /// 会员接口地址
+        /// </summary>
+        public static string ApiUrl = "http://api.service.example/api/index.php";
+
         public static string Post(string act, string postdata)
         {
             Hashtable data = new Hashtable();
@@ -38,7 +43,7 @@ namespace dalnoza
             }
             string k = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile("YOUR_SIGN_KEY" + postdata0, "MD5").ToLower();
 
-            ArrayList a2 = Publib.Http.PostData(postdata0 + "m=" + k, "http://api.service.example/api/index.php", "", null, "utf-8");
+            ArrayList a2 = Publib.Http.PostData(postdata0 + "m=" + k, ApiUrl, "", null, "utf-8");
             string r = a2[1].ToString();
             try
             {

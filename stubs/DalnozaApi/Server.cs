@@ -7,10 +7,10 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Security;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web;
+using System.Web.Security;
 using Publib;
 
 namespace DalnozaApi
@@ -105,10 +105,7 @@ namespace DalnozaApi
 
         private static string Md5(string s)
         {
-            StringBuilder sb = new StringBuilder();
-            foreach (byte b in MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(s)))
-                sb.Append(b.ToString("x2"));
-            return sb.ToString();
+            return FormsAuthentication.HashPasswordForStoringInConfigFile(s, "MD5").ToLower();
         }
     }
 }

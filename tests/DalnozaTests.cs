@@ -47,6 +47,16 @@ namespace Tests
             Assert.Equal("1", Register("bob", "pw")["msgid"]);
             Assert.NotEqual("1", Register("bob", "pw")["msgid"]);
             Assert.Equal("1", dalnoza_Interface.doLogin("bob", "pw")["msgid"]);
+
+            // 含 & 的值原样送达
+            dalnoza_mUser mu = new dalnoza_mUser();
+            mu.Username = "x&y";
+            mu.Password = "p&q=1";
+            mu.Corname = "A&B";
+            Assert.Equal("1", dalnoza_Interface.doReg(mu)["msgid"]);
+            Assert.Equal("1", dalnoza_Interface.RegCheck("x"));
+            Assert.Equal("1", dalnoza_Interface.doLogin("x&y", "p&q=1")["msgid"]);
+            Assert.Equal("A&B", dalnoza_User.Corname);
         }
 
         [Fact]

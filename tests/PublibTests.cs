@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -72,7 +73,7 @@ namespace Tests
         {
             string enc = Crypto3DES.Encrypt3DES("hello 世界", "YOUR_XML_KEY");
             Assert.Equal("ih+swJxeXr0CncrT+T8/FQ==", enc);
-            Assert.Equal("hello 世界\0\0\0\0", Crypto3DES.Decrypt3DES(enc, "YOUR_XML_KEY"));
+            Assert.Equal("hello 世界", Crypto3DES.Decrypt3DES(enc, "YOUR_XML_KEY"));
             Assert.Equal("", Crypto3DES.Decrypt3DES("not base64!", "YOUR_XML_KEY"));
         }
 
@@ -191,9 +192,17 @@ namespace Tests
                 using (var s = new LocalServer(ctx =>
                 {
                     if (ctx.Request.Url.AbsolutePath == "/missing") ctx.Response.StatusCode = 404;
+                    else if (ctx.Request.Url.AbsolutePath == "/gz.png")
+                    {
+                        ctx.Response.AddHeader("Content-Encoding", "gzip");
+                        using (var gz = new GZipStream(ctx.Response.OutputStream, CompressionMode.Compress)) gz.Write(data, 0, data.Length);
+                    }
                     else Write(ctx, data);
                 }))
                 {
+                    Assert.True(Http.DowloadFile(s.Url + "gz.png", "", new CookieContainer(), path));
+                    Assert.Equal(data, File.ReadAllBytes(path));
+                    File.Delete(path);
                     Assert.False(Http.DowloadFile(s.Url + "missing", "", new CookieContainer(), path));
                     Assert.False(File.Exists(path));
                     Assert.True(Http.DowloadFile(s.Url + "pic.png", "", new CookieContainer(), path));

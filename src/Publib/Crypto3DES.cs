@@ -63,7 +63,7 @@ namespace Publib
                 des.Padding = PaddingMode.Zeros;
                 ICryptoTransform desDecrypt = des.CreateDecryptor();
                 byte[] cipherText = Convert.FromBase64String(strString);
-                re = encoding.GetString(desDecrypt.TransformFinalBlock(cipherText, 0, cipherText.Length));
+                re = encoding.GetString(desDecrypt.TransformFinalBlock(cipherText, 0, cipherText.Length)).TrimEnd('\0');
             }
             catch {
                 re = "";

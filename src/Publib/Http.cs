@@ -65,6 +65,7 @@ namespace Publib
 			req.Referer = referer;
 			req.Headers.Add("Accept-Language", "zh-cn");
             req.Headers.Add("Accept-Encoding", "gzip,deflate");
+			req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 			req.ServicePoint.Expect100Continue = false;
 			req.KeepAlive = true;
 			req.CookieContainer = cookCon;      
@@ -149,12 +150,16 @@ namespace Publib
 					// send them.
 					if (cookie != null && response0.Cookies.Count > 0)
 						cookie.Add(response0.Cookies);
-					// Only gzip is decompressed here. Any other Content-Encoding is decoded from
-					// the raw bytes.
+					// Only gzip and deflate are decompressed here. Any other Content-Encoding is
+					// decoded from the raw bytes.
 					if (response0.ContentEncoding != null && response0.ContentEncoding.Equals("gzip", StringComparison.InvariantCultureIgnoreCase))
 					{     
 						//采用了压缩			               
 						ms = GetMemoryStream(new GZipStream(response0.GetResponseStream(), CompressionMode.Decompress));
+					}
+					else if (response0.ContentEncoding != null && response0.ContentEncoding.Equals("deflate", StringComparison.InvariantCultureIgnoreCase))
+					{
+						ms = GetMemoryStream(new DeflateStream(response0.GetResponseStream(), CompressionMode.Decompress));
 					}
 					else
 					{
@@ -381,13 +386,15 @@ namespace Publib
 			// request stream is opened.
 			request.ContentLength = post.Length;
 			// 写请求的数据流 把上传任务开始执行
-			Stream requestStream = request.GetRequestStream();
-			post.Position = 0;
-			var formData = new byte[post.Length];
-			post.Read(formData, 0, formData.Length);
-			post.Close();
-			requestStream.Write(formData, 0, formData.Length);
-			requestStream.Close();
+			using (Stream requestStream = request.GetRequestStream())
+			{
+				post.Position = 0;
+				var formData = new byte[post.Length];
+				post.Read(formData, 0, formData.Length);
+				post.Close();
+				requestStream.Write(formData, 0, formData.Length);
+				requestStream.Close();
+			}
 			ArrayList res=new ArrayList();
 			//获取结果
 			res = getResponse(request,en,cookies);
@@ -400,13 +407,13 @@ namespace Publib
 				// This returns the first Content Type subkey whose Extension equals the file's
 				// extension, ignoring case, so ".JPG" matches ".jpg". A registry error or no match
 				// gives false and an empty string.
-				var rk = Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type");
+				using (var rk = Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type"))
 				if (rk != null)
 				{
 					string[] keys = rk.GetSubKeyNames();
 					foreach (string key in keys)
 					{
-						RegistryKey ctrk = rk.OpenSubKey(key);
+						using (RegistryKey ctrk = rk.OpenSubKey(key))
 						if (ctrk != null)
 						{
 							string extension = (string)ctrk.GetValue("Extension");

@@ -47,16 +47,16 @@ namespace Publib
         ///从Unix时间转为C#的DateTime格式
         public static DateTime FromUnixTime(string timeStamp)
         {
-            DateTime dt1970 = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
+            DateTime dt1970 = new DateTime(1970, 1, 1);
             long lTime = long.Parse(timeStamp + "0000000");
             TimeSpan toNow = new TimeSpan(lTime);
-            return dt1970.Add(toNow);
+            return TimeZone.CurrentTimeZone.ToLocalTime(dt1970.Add(toNow));
         }
 
         public static int ToUnixTime(DateTime time)
         {
-            DateTime dt1970 = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
-            return (int)(time - dt1970).TotalSeconds;
+            DateTime dt1970 = new DateTime(1970, 1, 1);
+            return (int)(TimeZone.CurrentTimeZone.ToUniversalTime(time) - dt1970).TotalSeconds;
         }
         ///<summary>
         ///去掉Html标记

@@ -23,7 +23,7 @@ namespace dalnoza
                 string[] kv = item.Split(new char[] { '=' }, 2);
                 if (kv.Length == 2)
                 {
-                    data.Add(kv[0], kv[1]);
+                    data.Add(kv[0], System.Web.HttpUtility.UrlDecode(kv[1]));
                 }
             }
             string t = Publib.func.ToUnixTime(DateTime.Now).ToString();
@@ -102,7 +102,7 @@ namespace dalnoza
         public static string RegCheck(string  username)
         {
             string act = "regcheck";
-            string postdata = "username=" + username;
+            string postdata = "username=" + System.Web.HttpUtility.UrlEncode(username);
             string re = dalnoza_Interface.Post(act, postdata);
 
             Debug.Print(re);
@@ -124,7 +124,7 @@ namespace dalnoza
             reh.Add("msgid", "0");
             reh.Add("msg", "");
             string act = "reg";
-            string postdata = "username=" + mu.Username + "&password=" + mu.Password + "&linkman=" + mu.Linkman + "&email=" + mu.Email + "&mp=" + mu.Mp + "&tel=" + mu.Tel + "&qq=" + mu.Qq + "&fax=" + mu.Fax + "&corname=" + mu.Corname + "&address=" + mu.Address + "&website=" + mu.Website;
+            string postdata = "username=" + System.Web.HttpUtility.UrlEncode(mu.Username) + "&password=" + System.Web.HttpUtility.UrlEncode(mu.Password) + "&linkman=" + System.Web.HttpUtility.UrlEncode(mu.Linkman) + "&email=" + System.Web.HttpUtility.UrlEncode(mu.Email) + "&mp=" + System.Web.HttpUtility.UrlEncode(mu.Mp) + "&tel=" + System.Web.HttpUtility.UrlEncode(mu.Tel) + "&qq=" + System.Web.HttpUtility.UrlEncode(mu.Qq) + "&fax=" + System.Web.HttpUtility.UrlEncode(mu.Fax) + "&corname=" + System.Web.HttpUtility.UrlEncode(mu.Corname) + "&address=" + System.Web.HttpUtility.UrlEncode(mu.Address) + "&website=" + System.Web.HttpUtility.UrlEncode(mu.Website);
             string re = dalnoza_Interface.Post(act, postdata);
 
             Debug.Print(re);
@@ -150,7 +150,7 @@ namespace dalnoza
             string pwd = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(password, "MD5").ToLower();
             pwd = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile(pwd, "MD5").ToLower();
             string act = "login";
-            string postdata = "username=" + username + "&password=" + pwd;
+            string postdata = "username=" + System.Web.HttpUtility.UrlEncode(username) + "&password=" + pwd;
             string re = dalnoza_Interface.Post(act, postdata);
 
             Debug.Print(re);

@@ -66,7 +66,7 @@ namespace DalnozaApi
             {
                 if (key == "m") continue;
                 signed += key + "=" + form[key] + "&";
-                f[key] = Crypto3DES.Decrypt3DES(form[key], Crypto3DES.KeyXml).TrimEnd('\0');
+                f[key] = Crypto3DES.Decrypt3DES(form[key], Crypto3DES.KeyXml);
             }
             if (Md5("YOUR_SIGN_KEY" + signed) != form["m"]) return Reply("0", "签名错误");
 

@@ -138,32 +138,31 @@ namespace Publib
 		//获取结果
 		private static ArrayList getResponse(HttpWebRequest request,Encoding en,CookieContainer cookie)
 		{
-			HttpWebResponse response;
 			ArrayList res=new ArrayList();
 			string html="";
 			try
 			{
-				using (var response0 = (HttpWebResponse)request.GetResponse())
+				using (var response = (HttpWebResponse)request.GetResponse())
 				{
 					MemoryStream ms = new MemoryStream();
 					// Response cookies are copied into the caller's container so that later calls
 					// send them.
-					if (cookie != null && response0.Cookies.Count > 0)
-						cookie.Add(response0.Cookies);
+					if (cookie != null && response.Cookies.Count > 0)
+						cookie.Add(response.Cookies);
 					// Only gzip and deflate are decompressed here. Any other Content-Encoding is
 					// decoded from the raw bytes.
-					if (response0.ContentEncoding != null && response0.ContentEncoding.Equals("gzip", StringComparison.InvariantCultureIgnoreCase))
+					if (response.ContentEncoding != null && response.ContentEncoding.Equals("gzip", StringComparison.InvariantCultureIgnoreCase))
 					{     
 						//采用了压缩			               
-						ms = GetMemoryStream(new GZipStream(response0.GetResponseStream(), CompressionMode.Decompress));
+						ms = GetMemoryStream(new GZipStream(response.GetResponseStream(), CompressionMode.Decompress));
 					}
-					else if (response0.ContentEncoding != null && response0.ContentEncoding.Equals("deflate", StringComparison.InvariantCultureIgnoreCase))
+					else if (response.ContentEncoding != null && response.ContentEncoding.Equals("deflate", StringComparison.InvariantCultureIgnoreCase))
 					{
-						ms = GetMemoryStream(new DeflateStream(response0.GetResponseStream(), CompressionMode.Decompress));
+						ms = GetMemoryStream(new DeflateStream(response.GetResponseStream(), CompressionMode.Decompress));
 					}
 					else
 					{
-						ms = GetMemoryStream(response0.GetResponseStream());
+						ms = GetMemoryStream(response.GetResponseStream());
 					}
 					byte[] responseData = ms.ToArray();
 					// When no encoding is given, a charset in a meta tag wins over the response
@@ -182,19 +181,19 @@ namespace Publib
 						}
 						else
 						{
-							if (response0.CharacterSet.ToLower().Trim() == "iso-8859-1")
+							if (response.CharacterSet.ToLower().Trim() == "iso-8859-1")
 							{
 								en = Encoding.GetEncoding("gbk");
 							}
 							else
 							{
-								if (string.IsNullOrEmpty(response0.CharacterSet.Trim()))
+								if (string.IsNullOrEmpty(response.CharacterSet.Trim()))
 								{
 									en = Encoding.UTF8;
 								}
 								else
 								{
-									en = Encoding.GetEncoding(response0.CharacterSet);
+									en = Encoding.GetEncoding(response.CharacterSet);
 								}
 							}
 						}

@@ -33,12 +33,10 @@ namespace dalnoza
             akeys.Sort();
 
             string postdata0 = "";
-            string postdata1 = "";
 
 
             foreach (string key in akeys)
             {
-                postdata1 += key + "=" + System.Web.HttpUtility.UrlEncode(Publib.Crypto3DES.Encrypt3DES(data[key].ToString(), Publib.Crypto3DES.KeyXml)) + "&";
                 postdata0 += key + "=" + Publib.Crypto3DES.Encrypt3DES(data[key].ToString(), Publib.Crypto3DES.KeyXml) + "&";
             }
             string k = System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile("YOUR_SIGN_KEY" + postdata0, "MD5").ToLower();
@@ -111,9 +109,7 @@ namespace dalnoza
             
             if (checkXml(re))
             {
-                string i = getXmlKey(re, "data/msgid");
-                string m = getXmlKey(re, "data/msg");
-                msgid = i;
+                msgid = getXmlKey(re, "data/msgid");
             }
             return msgid;
         }

@@ -294,9 +294,7 @@ namespace Publib
 			foreach (var pair in rt)
 			{
 				//查找Form元素分割的方法
-				var tmppair = pair;
-		
-				var param = tmppair.Split(new string[]{"="},2,StringSplitOptions.None);
+				var param = pair.Split(new string[]{"="},2,StringSplitOptions.None);
 				//获取名称
 				var name=param[0];
 				var value="";
